@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+using Xunit;
+
+namespace TelviRen.Tests
+{
+    public class TelviRenMngTests
+    {
+        // The database and web service are closed local ports: every write fails quietly.
+        private static TelviRenMng NewMng()
+        {
+            return new TelviRenMng("127.0.0.1", "1", "sa", "pwd", "TelviRen", "Dust", "http://127.0.0.1:1/RemoteCmdService.asmx");
+        }
+
+        private static string Packet(string mn, string cn, string crc = null)
+        {
+            var pkg = new PrirezaPkgFac().GetPkgStr(new Dictionary<string, string> { { "MN", mn }, { "QN", "202612131200" }, { "CN", cn } });
+            return crc == null ? pkg : pkg.Substring(0, pkg.Length - 6) + crc + "\r\n";
+        }
+
+        [Fact]
+        public void RegisteredStationIsReachableByMnUntilRemoved()
+        {
+            var mng = NewMng();
+            var online = new List<string>();
+            var offline = new List<string>();
+            mng.Online += online.Add;
+            mng.Offline += offline.Add;
+            using (var station = new Station(mng, "ST01"))
+            {
+                Assert.Equal(new[] { "ST01" }, online);
+                var count = 0;
+                Assert.Equal(1, mng.SendPkgToDevice("hello\r\n", "st01", ref count));
+                Assert.Equal(7, count);
+                Assert.Equal("hello\r\n", station.ReadPacket());
+                Assert.Equal(-1, mng.SendPkgToDevice("hello\r\n", "ST02", ref count));
+
+                mng.RemoveSocket(station.Id);
+                Assert.Equal(new[] { "ST01" }, offline);
+                Assert.Equal(-1, mng.SendPkgToDevice("hello\r\n", "ST01", ref count));
+            }
+        }
+
+        [Fact]
+        public void HeartbeatIsAnsweredAndBadCrcIsNot()
+        {
+            var mng = NewMng();
+            using (var station = new Station(mng, "ST01"))
+            {
+                var fac = new PrirezaPkgFac();
+                var bad = Packet("ST01", "A000", "0000");
+                mng.ExecData("ST01", bad);
+                Assert.Null(station.ReadPacket(1500));
+
+                mng.ExecData("ST01", Packet("ST01", "A000"));
+                var answer = station.ReadPacket();
+                Assert.NotNull(answer);
+                Assert.Contains("MN=ST01;", answer);
+                Assert.Contains(";CN=B000&&", answer);
+                Assert.Equal(fac.GetStrCrc(answer.Substring(0, answer.Length - 6)).ToString("X4"), answer.Substring(answer.Length - 6, 4));
+            }
+        }
+
+        [Fact]
+        public void PacketsCarryLengthAndCrc()
+        {
+            var fac = new PrirezaPkgFac();
+            var pkg = Packet("ST01", "B000");
+            Assert.Equal("##0033MN=ST01;QN=202612131200;CN=B000&&BA41\r\n", pkg);
+
+            var restamped = fac.ReCalCrc(pkg.Replace("202612131200", "202612131201"));
+            Assert.Equal("##0033MN=ST01;QN=202612131201;CN=B000&&", restamped.Substring(0, restamped.Length - 6));
+            Assert.Equal(fac.GetStrCrc("##0033MN=ST01;QN=202612131201;CN=B000&&").ToString("X4") + "\r\n", restamped.Substring(restamped.Length - 6));
+            Assert.NotEqual("BA41", restamped.Substring(restamped.Length - 6, 4));
+        }
+    }
+}
