@@ -79,8 +79,7 @@ namespace TelviRen
         #region Structor
 
         /// <summary>
-        /// Database-backed constructor. It starts no idle-connection sweep, so CleanDeviceSockets
-        /// never runs when this constructor is used.
+        /// Database-backed constructor. Its idle-connection sweep runs every 120 s.
         /// </summary>
         public TelviRenMng(string dbIp, string dbPort, string dbUserName, string dbPwd, string dbName, string dbTableName, string remoteCmdWsUrl)
         {
@@ -103,6 +102,9 @@ namespace TelviRen
             _reSendCmdTimer = new Timer(300000) { AutoReset = true };
             _reSendCmdTimer.Elapsed += ReSendCmdTimerOnElapsed;
             _reSendCmdTimer.Start();
+            _cleanConnTimer = new Timer(120000) { AutoReset = true };
+            _cleanConnTimer.Elapsed += CleanConnTimerOnElapsed;
+            _cleanConnTimer.Start();
 
             //开启WebServiceApi 配置实时配置传输
             _siteCmdCtrl = new SiteCmdCtrl(remoteCmdWsUrl);
@@ -271,6 +273,7 @@ namespace TelviRen
 
         private void CleanConnTimerOnElapsed(object sender, ElapsedEventArgs elapsedEventArgs)
         {
+            CleanDeviceSockets();
         }
 
         public void StopTelviRen()
@@ -315,8 +318,6 @@ namespace TelviRen
                         {
                             ConnSocketRemoved?.Invoke("MN连接地址更新，重置连接", id);
                         }
-                        // After removal, DistinctConnection's TryUpdate for this id cannot
-                        // succeed, because the entry is gone.
                         var opRes = ConnDeviceSockets.TryRemove(id, out var socketRemoved);
                         opeartionStr = "站点[" + id + "]通讯地址更新" + (opRes ? "成功" : "失败");
                     }
@@ -335,8 +336,8 @@ namespace TelviRen
 
         /// <summary>
         /// Ensures only one connection per MN, matched without regard to case. The first other key
-        /// found with this MN has its socket closed. The method returns after the first match, so
-        /// any further duplicates stay.
+        /// found with this MN has its socket closed and its entry removed. The method returns after
+        /// the first match, so any further duplicates stay.
         /// </summary>
         private string DistinctConnection(string id, string mn, Socket socket)
         {
@@ -361,12 +362,9 @@ namespace TelviRen
                 }
                 finally
                 {
-                    ConnSocketRemoved?.Invoke("MN连接地址更新，重置连接", id);
+                    ConnSocketRemoved?.Invoke("MN连接地址更新，重置连接", key);
                 }
-                // The comparand is the other connection's object, not the entry stored under id.
-                // So the swap succeeds only when that object is also stored under id, and the
-                // other key is never removed.
-                var opRes = ConnDeviceSockets.TryUpdate(id, new ZzSocketConn(DateTime.Now) { Zzsocket = socket, Mn = mn }, cSocketConn);
+                var opRes = ConnDeviceSockets.TryRemove(key, out _);
                 return "站点[" + id + "]通讯地址更新" + (opRes ? "成功" : "失败");
             }
             return "无需重新绑定Socket通讯对象";
@@ -766,7 +764,7 @@ namespace TelviRen
             {
                 // Stored Mn is lower-cased in AddSendPkgStatus, so the lookup lowers the incoming
                 // MN too.
-                var cmPkg = SendPkgList.FirstOrDefault(p => p.Cn.Equals(cn) && p.Mn.Equals(mn?.ToLower()));
+                var cmPkg = SendPkgList.FirstOrDefault(p => !p.IsSendSuccess && p.Cn.Equals(cn) && p.Mn.Equals(mn?.ToLower()));
                 if (cmPkg != null)
                     cmPkg.IsSendSuccess = true;
 

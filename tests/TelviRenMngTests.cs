@@ -61,6 +61,40 @@ namespace TelviRen.Tests
         }
 
         [Fact]
+        public void EachAnswerMarksOnePendingCommand()
+        {
+            var mng = NewMng();
+            using (new Station(mng, "ST01"))
+            {
+                var a004 = Packet("ST01", "A004");
+                mng.SendPkgToDestination(a004, "ST01", "A004");
+                mng.SendPkgToDestination(a004, "ST01", "A004");
+                mng.ExecData("ST01", Packet("ST01", "B004"));
+                mng.ExecData("ST01", Packet("ST01", "B004"));
+                Assert.Equal(2, mng.SendPkgList.Count);
+                Assert.All(mng.SendPkgList, p => Assert.True(p.IsSendSuccess));
+            }
+        }
+
+        [Fact]
+        public void ReconnectedStationKeepsOnlyItsNewConnection()
+        {
+            var mng = NewMng();
+            var removed = new List<string>();
+            mng.ConnSocketRemoved += (message, id) => removed.Add(id);
+            using (var old = new Station(mng, "ST01"))
+            using (var again = new Station(mng, "ST01"))
+            {
+                mng.UpdateDeviceSockets(again.Id, "ST01", again.Server);
+                Assert.Equal(new[] { again.Id }, mng.ConnDeviceSockets.Keys);
+                Assert.Equal(new[] { old.Id }, removed);
+                var count = 0;
+                mng.SendPkgToDevice("hello\r\n", "ST01", ref count);
+                Assert.Equal("hello\r\n", again.ReadPacket());
+            }
+        }
+
+        [Fact]
         public void PacketsCarryLengthAndCrc()
         {
             var fac = new PrirezaPkgFac();
