@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -62,6 +64,36 @@ namespace TelviRen.Tests
                     return null;
                 }
             }
+        }
+
+        /// <summary>
+        /// The packets that come within the time, at most count of them.
+        /// </summary>
+        public List<string> ReadPackets(int count, int timeoutMs)
+        {
+            var packets = new List<string>();
+            var deadline = DateTime.Now.AddMilliseconds(timeoutMs);
+            string packet;
+            while (packets.Count < count && (packet = ReadPacket(Math.Max(1, (int)(deadline - DateTime.Now).TotalMilliseconds))) != null)
+                packets.Add(packet);
+            return packets;
+        }
+
+        public static string Packet(string mn, string cn, params string[] pairs)
+        {
+            var pkgPairs = new Dictionary<string, string> { { "MN", mn }, { "QN", "202612131200" }, { "CN", cn } };
+            foreach (var pair in pairs)
+                pkgPairs.Add(pair.Split('=')[0], pair.Split('=')[1]);
+            return new PrirezaPkgFac().GetPkgStr(pkgPairs);
+        }
+
+        /// <summary>
+        /// The KEY=VALUE pairs of a packet's body.
+        /// </summary>
+        public static Dictionary<string, string> Pairs(string packet)
+        {
+            var body = packet.Substring(6, packet.IndexOf("&&", StringComparison.Ordinal) - 6);
+            return body.Split(';').ToDictionary(p => p.Split('=')[0], p => p.Split('=')[1]);
         }
 
         public void Dispose()

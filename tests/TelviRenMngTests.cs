@@ -11,12 +11,6 @@ namespace TelviRen.Tests
             return new TelviRenMng("127.0.0.1", "1", "sa", "pwd", "TelviRen", "Dust", "http://127.0.0.1:1/RemoteCmdService.asmx");
         }
 
-        private static string Packet(string mn, string cn, string crc = null)
-        {
-            var pkg = new PrirezaPkgFac().GetPkgStr(new Dictionary<string, string> { { "MN", mn }, { "QN", "202612131200" }, { "CN", cn } });
-            return crc == null ? pkg : pkg.Substring(0, pkg.Length - 6) + crc + "\r\n";
-        }
-
         [Fact]
         public void RegisteredStationIsReachableByMnUntilRemoved()
         {
@@ -47,11 +41,12 @@ namespace TelviRen.Tests
             using (var station = new Station(mng, "ST01"))
             {
                 var fac = new PrirezaPkgFac();
-                var bad = Packet("ST01", "A000", "0000");
+                var good = Station.Packet("ST01", "A000");
+                var bad = good.Substring(0, good.Length - 6) + "0000\r\n";
                 mng.ExecData("ST01", bad);
                 Assert.Null(station.ReadPacket(1500));
 
-                mng.ExecData("ST01", Packet("ST01", "A000"));
+                mng.ExecData("ST01", good);
                 var answer = station.ReadPacket();
                 Assert.NotNull(answer);
                 Assert.Contains("MN=ST01;", answer);
@@ -66,11 +61,11 @@ namespace TelviRen.Tests
             var mng = NewMng();
             using (new Station(mng, "ST01"))
             {
-                var a004 = Packet("ST01", "A004");
+                var a004 = Station.Packet("ST01", "A004");
                 mng.SendPkgToDestination(a004, "ST01", "A004");
                 mng.SendPkgToDestination(a004, "ST01", "A004");
-                mng.ExecData("ST01", Packet("ST01", "B004"));
-                mng.ExecData("ST01", Packet("ST01", "B004"));
+                mng.ExecData("ST01", Station.Packet("ST01", "B004"));
+                mng.ExecData("ST01", Station.Packet("ST01", "B004"));
                 Assert.Equal(2, mng.SendPkgList.Count);
                 Assert.All(mng.SendPkgList, p => Assert.True(p.IsSendSuccess));
             }
@@ -98,7 +93,7 @@ namespace TelviRen.Tests
         public void PacketsCarryLengthAndCrc()
         {
             var fac = new PrirezaPkgFac();
-            var pkg = Packet("ST01", "B000");
+            var pkg = Station.Packet("ST01", "B000");
             Assert.Equal("##0033MN=ST01;QN=202612131200;CN=B000&&BA41\r\n", pkg);
 
             var restamped = fac.ReCalCrc(pkg.Replace("202612131200", "202612131201"));
