@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using TelviRen;
 
 namespace TelviRen.Tests
 {
@@ -28,7 +27,7 @@ namespace TelviRen.Tests
             Server = listener.AcceptSocket();
             listener.Stop();
             Id = Server.RemoteEndPoint.ToString();
-            mng?.UpdateDeviceSockets(Id, mn, Server);
+            mng.UpdateDeviceSockets(Id, mn, Server);
         }
 
         /// <summary>
