@@ -122,23 +122,23 @@ namespace TelviRen.Stubs
         /// </summary>
         private static void Send(Stream stream, byte[] payload)
         {
+            var offset = 0;
             byte packetId = 1;
-            for (var offset = 0; offset == 0 || offset < payload.Length; packetId++)
+            bool last;
+            do
             {
                 var size = Math.Min(PacketSize - 8, payload.Length - offset);
-                var last = offset + size >= payload.Length;
+                last = offset + size >= payload.Length;
                 var packet = new byte[size + 8];
                 packet[0] = 0x04;
                 packet[1] = (byte)(last ? 1 : 0);
                 packet[2] = (byte)(packet.Length >> 8);
                 packet[3] = (byte)packet.Length;
-                packet[6] = packetId;
+                packet[6] = packetId++;
                 Array.Copy(payload, offset, packet, 8, size);
                 stream.Write(packet, 0, packet.Length);
                 offset += size;
-                if (last)
-                    break;
-            }
+            } while (!last);
         }
 
         private static byte[] PreLogin()
