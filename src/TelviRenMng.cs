@@ -73,6 +73,7 @@ namespace TelviRen
         private readonly string _dbTableName;
         private readonly string _cmdResultUpdateUrl;
         private readonly SiteCmdCtrl _siteCmdCtrl;
+        private volatile bool _stopped;
 
         #endregion
 
@@ -142,6 +143,7 @@ namespace TelviRen
                 while (true)
                 {
                     Thread.Sleep(120000);
+                    if (_stopped) return;
                     CleanDeviceSockets();
                 }
             }) { IsBackground = true }.Start();
@@ -156,8 +158,8 @@ namespace TelviRen
 
         /// <summary>
         /// Writes each site command to the socket of its station as ASCII. Status "1" means it was
-        /// written and "-1" means no connection has that MN. Any other failure stops the rest of
-        /// the batch without a record.
+        /// written and "-1" means no connection has that MN. Any other failure is reported, leaves
+        /// the status as it was and goes on with the rest of the batch.
         /// </summary>
         private void SendCmdToSite(List<SiteCmdModel> sendCmd)
         {
@@ -178,6 +180,10 @@ namespace TelviRen
                     catch (KeyNotFoundException keyNotFoundException)
                     {
                         _siteCmdCtrl.UpdateSiteCmdStatus(cmd.Tid, "-1", "0");
+                    }
+                    catch (Exception exception)
+                    {
+                        ErrorMsg($"站点指令下发失败：{exception.Message}\r\n");
                     }
                 }
             }
@@ -209,7 +215,7 @@ namespace TelviRen
         private void CmdWatcherOnGkdGasCmdRefreshedEvent(List<ZzGasRatioModel> gasRatioCmdList)
         {
             new Action<List<ZzGasRatioModel>>(SendGasRatioData).BeginInvoke(gasRatioCmdList,
-                  result => { foreach (var gsRatio in gasRatioCmdList) { _dataDb.Update("Update GRatioGas Set IsExec = 0 Where ID = '" + SqlText(gsRatio.Id.ToUpper()) + "'"); } }, null);
+                  result => { foreach (var gsRatio in gasRatioCmdList) { _dataDb?.Update("Update GRatioGas Set IsExec = 0 Where ID = '" + SqlText(gsRatio.Id.ToUpper()) + "'"); } }, null);
         }
 
         /// <summary>
@@ -268,7 +274,7 @@ namespace TelviRen
         {
             // As with the gas ratios, IsExec = 0 is written for every ratio in the list once
             // SendRatioData has run.
-            new Action<List<ZzRatioModel>>(SendRatioData).BeginInvoke(ratioCmdList, result => { foreach (var ratio in ratioCmdList) { _dataDb.Update($"Update GRatio Set IsExec = 0 Where ID = '{SqlText(ratio.Id.ToUpper())}'"); } }, null);
+            new Action<List<ZzRatioModel>>(SendRatioData).BeginInvoke(ratioCmdList, result => { foreach (var ratio in ratioCmdList) { _dataDb?.Update($"Update GRatio Set IsExec = 0 Where ID = '{SqlText(ratio.Id.ToUpper())}'"); } }, null);
         }
 
         private void CleanConnTimerOnElapsed(object sender, ElapsedEventArgs elapsedEventArgs)
@@ -278,6 +284,7 @@ namespace TelviRen
 
         public void StopTelviRen()
         {
+            _stopped = true;
             _cleanConnTimer?.Stop();
             _reSendCmdTimer.Stop();
         }
@@ -469,7 +476,7 @@ namespace TelviRen
             // Throws on a packet shorter than 6 characters. That includes an empty packet.
             var crc = pkgStr.Substring(pkgStr.Length - 6, 4);
             var crcverify = PkgFac.GetStrCrc(pkgStr.Trim().Substring(0, pkgStr.Trim().Length - 4));
-            if (crcverify != Convert.ToInt32(crc, 16))
+            if (!int.TryParse(crc, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var crcValue) || crcverify != crcValue)
             {
                 LogDbInsert(3, pkgStr, mn);
                 return;
@@ -819,7 +826,7 @@ namespace TelviRen
                 return;
             var updateStr =
                 $"Update GRatioGas set O3GRatio = {gasOzoneGRatio}, O3SRatio = {gasOzoneSRatio}, NO2GRatio = {gasNo2GRatio}, NO2SRatio = {gasNo2SRatio}, SO2GRatio = {gasSo2GRatio}, SO2SRatio = {gasSo2SRatio}, COGRatio = {gasCoGRatio}, COSRatio = {gasCoSRatio}, RandomL = {gasRandomL}, RandomH = {gasRandomH}, ESwitch = {gasState}  where Did = '{SqlText(mn)}'";
-            _dataDb.Update(updateStr);
+            _dataDb?.Update(updateStr);
         }
 
         private void UpdateRatioSetting(string mn, string updatePkgStr)
@@ -834,7 +841,7 @@ namespace TelviRen
 
             var updateStr =
                 $"Update GRatio Set GRatio = {particleGRatio}, SRatio = {particleSRatio}, RandomL = {particleRandomL}, RandomH = {particleRandomH}, ESwitch = {particleState} where Did = '{SqlText(mn)}'";
-            _dataDb.Update(updateStr);
+            _dataDb?.Update(updateStr);
         }
 
         /// <summary>

@@ -108,6 +108,16 @@ namespace TelviRen.Tests
         }
 
         [Fact]
+        public void RatioReportIsAnsweredWithoutADatabase()
+        {
+            using (var station = new Station(_web.Mng, "WS03"))
+            {
+                _web.Mng.ExecData("WS03", Station.Packet("WS03", "A001", "KG=1.20", "KR=0.80", "KH=5.00", "KL=1.00", "CMD_PM=1"));
+                Assert.Equal("B001", Station.Pairs(station.ReadPacket(30000))["CN"]);
+            }
+        }
+
+        [Fact]
         public void ResultIsPostedToTheApi()
         {
             Assert.Equal("true", _web.Mng.UpdateCmdExeResultByApi("R1", "it's done").Result);
