@@ -215,7 +215,7 @@ namespace TelviRen
         private void CmdWatcherOnGkdGasCmdRefreshedEvent(List<ZzGasRatioModel> gasRatioCmdList)
         {
             new Action<List<ZzGasRatioModel>>(SendGasRatioData).BeginInvoke(gasRatioCmdList,
-                  result => { foreach (var gsRatio in gasRatioCmdList) { _dataDb?.Update("Update GRatioGas Set IsExec = 0 Where ID = '" + SqlText(gsRatio.Id.ToUpper()) + "'"); } }, null);
+                  result => { foreach (var gasRatio in gasRatioCmdList) { _dataDb?.Update("Update GRatioGas Set IsExec = 0 Where ID = '" + SqlText(gasRatio.Id.ToUpper()) + "'"); } }, null);
         }
 
         /// <summary>
@@ -297,7 +297,7 @@ namespace TelviRen
         /// </summary>
         public string UpdateDeviceSockets(string id, string mn, Socket connSocket)
         {
-            var opeartionStr = string.Empty;
+            var operationStr = string.Empty;
             if (ConnDeviceSockets.TryGetValue(id, out var socketConn))
             {
                 if (string.IsNullOrEmpty(socketConn.Mn))
@@ -305,7 +305,7 @@ namespace TelviRen
                     // TryUpdate swaps the entry only if it is still the same object that was read,
                     // so a concurrent change makes the step fail and report failure.
                     var opRes = ConnDeviceSockets.TryUpdate(id, new ZzSocketConn(DateTime.Now) { Zzsocket = connSocket, Mn = mn }, socketConn);
-                    opeartionStr = "站点[" + id + "]mn 添加" + (opRes ? "成功" : "失败");
+                    operationStr = "站点[" + id + "]mn 添加" + (opRes ? "成功" : "失败");
                 }
                 else
                 {
@@ -326,19 +326,19 @@ namespace TelviRen
                             ConnSocketRemoved?.Invoke("MN连接地址更新，重置连接", id);
                         }
                         var opRes = ConnDeviceSockets.TryRemove(id, out var socketRemoved);
-                        opeartionStr = "站点[" + id + "]通讯地址更新" + (opRes ? "成功" : "失败");
+                        operationStr = "站点[" + id + "]通讯地址更新" + (opRes ? "成功" : "失败");
                     }
                 }
 
-                opeartionStr += this.DistinctConnection(id, mn, connSocket);
+                operationStr += this.DistinctConnection(id, mn, connSocket);
             }
             else
             {
                 var opRes = ConnDeviceSockets.TryAdd(id, new ZzSocketConn(DateTime.Now) { Zzsocket = connSocket, Mn = mn });
-                opeartionStr = "站点[" + id + "]通讯地址添加" + (opRes ? "成功" : "失败");
+                operationStr = "站点[" + id + "]通讯地址添加" + (opRes ? "成功" : "失败");
                 Online?.Invoke(mn);
             }
-            return opeartionStr;
+            return operationStr;
         }
 
         /// <summary>
@@ -475,8 +475,8 @@ namespace TelviRen
             var type = GetDataPkgValue(pkgStr, "CN");
             // Throws on a packet shorter than 6 characters. That includes an empty packet.
             var crc = pkgStr.Substring(pkgStr.Length - 6, 4);
-            var crcverify = PkgFac.GetStrCrc(pkgStr.Trim().Substring(0, pkgStr.Trim().Length - 4));
-            if (!int.TryParse(crc, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var crcValue) || crcverify != crcValue)
+            var crcVerify = PkgFac.GetStrCrc(pkgStr.Trim().Substring(0, pkgStr.Trim().Length - 4));
+            if (!int.TryParse(crc, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var crcValue) || crcVerify != crcValue)
             {
                 LogDbInsert(3, pkgStr, mn);
                 return;
@@ -498,13 +498,13 @@ namespace TelviRen
                             TaskContinuationOptions.OnlyOnFaulted);
                         break;
                     case "A001": //扬尘系数配置 数据应答
-                        var raioReplyPkg = GetFeedBackPkg(mn, "B001");
-                        SendPkgToDestination(raioReplyPkg, mn, string.Empty);
+                        var ratioReplyPkg = GetFeedBackPkg(mn, "B001");
+                        SendPkgToDestination(ratioReplyPkg, mn, string.Empty);
                         UpdateRatioSetting(mn, pkgStr);
                         break;
                     case "A002": //四气系数配置 数据应答
-                        var raioGasReplyPkg = GetFeedBackPkg(mn, "B002");
-                        SendPkgToDestination(raioGasReplyPkg, mn, string.Empty);
+                        var ratioGasReplyPkg = GetFeedBackPkg(mn, "B002");
+                        SendPkgToDestination(ratioGasReplyPkg, mn, string.Empty);
                         UpdateRatioGasSetting(mn, pkgStr);
                         break;
                     // The B replies acknowledge the A commands sent with the same number. Marking
@@ -786,8 +786,8 @@ namespace TelviRen
         {
             var logSql =
                 $"INSERT INTO dbo.GTLog( ID ,Ctype ,Pkg ,Ctime ,Did)VALUES  ( '{Guid.NewGuid()}', {type} ,'{SqlText(pkg)}','{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}', '{SqlText(mn.ToUpper())}' )";
-            var logDB = new SqlServerDb(_dbIp, _dbPort, _dbUserName, _dbPwd, _dbName);
-            logDB.Insert(logSql);
+            var logDb = new SqlServerDb(_dbIp, _dbPort, _dbUserName, _dbPwd, _dbName);
+            logDb.Insert(logSql);
         }
 
         /// <summary>
@@ -882,31 +882,31 @@ namespace TelviRen
             }
 
             //分段数据
-            var spltParams = gkdParams.Where(p => p.Interval == 20).ToList();
-            if (spltParams.Count > 0)
+            var splitParams = gkdParams.Where(p => p.Interval == 20).ToList();
+            if (splitParams.Count > 0)
             {
-                var acuatlParticlePkgList = new List<string>();
-                var acuatlGasPkgList = new List<string>();
+                var actualParticlePkgList = new List<string>();
+                var actualGasPkgList = new List<string>();
 
-                var gasParams = spltParams.Where(p => p.GkdParamType == 1).ToList();
-                var particleParams = spltParams.Where(p => p.GkdParamType == 0).ToList();
+                var gasParams = splitParams.Where(p => p.GkdParamType == 1).ToList();
+                var particleParams = splitParams.Where(p => p.GkdParamType == 0).ToList();
                 // Each ExecIndex group becomes one packet, in the order the groups first appear.
                 // Particle and gas packets are then paired by position.
                 foreach (var particleParam in gasParams.GroupBy(p => p.ExecIndex))
                 {
                     var pmList = particleParam.ToList();
                     var particlePkgStr = GetGkdTransPkgStr(mn, pmList, 1);
-                    acuatlGasPkgList.Add(particlePkgStr);
+                    actualGasPkgList.Add(particlePkgStr);
                 }
 
                 foreach (var particleParam in particleParams.GroupBy(p => p.ExecIndex))
                 {
                     var pmList = particleParam.ToList();
                     var particlePkgStr = GetGkdTransPkgStr(mn, pmList, 0);
-                    acuatlParticlePkgList.Add(particlePkgStr);
+                    actualParticlePkgList.Add(particlePkgStr);
                 }
 
-                var reMatchList = GetGkdPartialDataTransList(acuatlParticlePkgList, acuatlGasPkgList);
+                var reMatchList = GetGkdPartialDataTransList(actualParticlePkgList, actualGasPkgList);
                 if (reMatchList != null)
                 {
                     var sendPkgDic = new Dictionary<string, List<string[]>>() { { mn, reMatchList } };
