@@ -198,9 +198,9 @@ namespace TelviRen
         /// </summary>
         private void CmdWatcherOnRemoteCmdRefreshedEvent(List<RemoteCmdModel> cmdList)
         {
-            var thread = new Task(SendRemoteCmd, cmdList);
-            thread.Start();
-            thread.ContinueWith(
+            var task = new Task(SendRemoteCmd, cmdList);
+            task.Start();
+            task.ContinueWith(
                 t =>
                 {
                     ErrorMsg($"指令下发失败：{t.Exception}");
@@ -438,7 +438,7 @@ namespace TelviRen
                         finally
                         {
                             var opRes = ConnDeviceSockets.TryRemove(id, out var connSocketRemoved);
-                            GetConnRemovedStrInfo(conMn, id, opRes);
+                            ReportIdleConnRemoved(conMn, id, opRes);
                         }
                     }
                     else
@@ -457,7 +457,7 @@ namespace TelviRen
             TransMngError?.Invoke(errorTxt);
         }
 
-        private void GetConnRemovedStrInfo(string mn, string id, bool removeSucceeded)
+        private void ReportIdleConnRemoved(string mn, string id, bool removeSucceeded)
         {
             var stateStr = $"站点[{mn}]通讯闲置超时(2分钟)，断开连接{(removeSucceeded ? "成功" : "失败")}\r\n";
             ConnSocketRemoved?.Invoke(stateStr, id);
@@ -560,18 +560,18 @@ namespace TelviRen
         /// </summary>
         private void SendDeviceInitConnPkg(object mn)
         {
-            var mac = (string)mn;
-            var heartResponse = GetFeedBackPkg(mac, "B000");
-            SendPkgToDestination(heartResponse, mac, "");
+            var staMn = (string)mn;
+            var heartResponse = GetFeedBackPkg(staMn, "B000");
+            SendPkgToDestination(heartResponse, staMn, "");
             Thread.Sleep(2000);
-            GetCurrentLastGkdData(mac);
+            SendCurrentLastGkdData(staMn);
         }
 
         /// <summary>
         /// Sends the most recent stored particle row set (A003), then 10 s later the gas row set
         /// (A006). These are the rows with the latest DTime for this MN.
         /// </summary>
-        private void GetCurrentLastGkdData(string mn)
+        private void SendCurrentLastGkdData(string mn)
         {
             var sqlStr = $" SELECT * FROM dbo.GTransData WHERE DTime = (SELECT MAX(DTime) FROM dbo.GTransData WHERE did = '{SqlText(mn)}') and did = '{SqlText(mn)}' and ParamType = 0 ";
 
@@ -855,25 +855,25 @@ namespace TelviRen
             if (calParams.Count > 0)
             {
                 var calPkgWithMn = new Dictionary<string, List<ZzGkdModel>> { { mn, calParams } };
-                var thread = new Task(SendCalBetaPkg, calPkgWithMn);
-                thread.Start();
+                var task = new Task(SendCalBetaPkg, calPkgWithMn);
+                task.Start();
             }
             //小时数据
             var hourParams = gkdParams.Where(p => p.Interval == 60).ToList();
             if (hourParams.Count > 0)
             {
-                var keyValuePairs = new List<Dictionary<string, List<ZzGkdModel>>>(2);
+                var hourPkgList = new List<Dictionary<string, List<ZzGkdModel>>>(2);
                 var particlePkgWithMn = new Dictionary<string, List<ZzGkdModel>> { };
                 var gasPkgWithMn = new Dictionary<string, List<ZzGkdModel>> { };
                 var particles = hourParams.Where(p => p.GkdParamType == 0).ToList();
                 var gases = hourParams.Where(p => p.GkdParamType == 1).ToList();
                 particlePkgWithMn.Add(mn, particles);
                 gasPkgWithMn.Add(mn, gases);
-                keyValuePairs.Add(particlePkgWithMn);
-                keyValuePairs.Add(gasPkgWithMn);
-                var thread = new Task(SendGkdPkg, keyValuePairs);
-                thread.Start();
-                thread.ContinueWith(
+                hourPkgList.Add(particlePkgWithMn);
+                hourPkgList.Add(gasPkgWithMn);
+                var task = new Task(SendGkdPkg, hourPkgList);
+                task.Start();
+                task.ContinueWith(
                     t =>
                     {
                         ErrorMsg($"发送国控点小时数据异常:{t.Exception}");
@@ -892,11 +892,11 @@ namespace TelviRen
                 var particleParams = splitParams.Where(p => p.GkdParamType == 0).ToList();
                 // Each ExecIndex group becomes one packet, in the order the groups first appear.
                 // Particle and gas packets are then paired by position.
-                foreach (var particleParam in gasParams.GroupBy(p => p.ExecIndex))
+                foreach (var gasParam in gasParams.GroupBy(p => p.ExecIndex))
                 {
-                    var pmList = particleParam.ToList();
-                    var particlePkgStr = GetGkdTransPkgStr(mn, pmList, 1);
-                    actualGasPkgList.Add(particlePkgStr);
+                    var gasList = gasParam.ToList();
+                    var gasPkgStr = GetGkdTransPkgStr(mn, gasList, 1);
+                    actualGasPkgList.Add(gasPkgStr);
                 }
 
                 foreach (var particleParam in particleParams.GroupBy(p => p.ExecIndex))
@@ -910,9 +910,9 @@ namespace TelviRen
                 if (reMatchList != null)
                 {
                     var sendPkgDic = new Dictionary<string, List<string[]>>() { { mn, reMatchList } };
-                    var thread = new Task(SendPkgPartial, sendPkgDic);
-                    thread.Start();
-                    thread.ContinueWith(
+                    var task = new Task(SendPkgPartial, sendPkgDic);
+                    task.Start();
+                    task.ContinueWith(
                         t =>
                         {
                             ErrorMsg($"发送国控点分段小时数据异常:{t.Exception}");
