@@ -177,7 +177,7 @@ namespace TelviRen
                         conn.Zzsocket.Send(sendBytes);
                         _siteCmdCtrl.UpdateSiteCmdStatus(cmd.Tid, "1", "0");
                     }
-                    catch (KeyNotFoundException keyNotFoundException)
+                    catch (KeyNotFoundException)
                     {
                         _siteCmdCtrl.UpdateSiteCmdStatus(cmd.Tid, "-1", "0");
                     }
@@ -187,7 +187,7 @@ namespace TelviRen
                     }
                 }
             }
-            catch (Exception exception)
+            catch (Exception)
             {
             }
         }
@@ -241,7 +241,7 @@ namespace TelviRen
                 }
                 catch (Exception exception)
                 {
-                    this.ErrorMsg($"指令重发异常:{exception.Message}\r\n");
+                    ErrorMsg($"指令重发异常:{exception.Message}\r\n");
                 }
 
                 // Entries are dropped once acknowledged or after 3 retries. So a command goes out
@@ -319,18 +319,18 @@ namespace TelviRen
                         }
                         catch (Exception ex)
                         {
-                            this.ErrorMsg("更新移除Socket连接失败:" + ex.Message + "\r\n");
+                            ErrorMsg("更新移除Socket连接失败:" + ex.Message + "\r\n");
                         }
                         finally
                         {
                             ConnSocketRemoved?.Invoke("MN连接地址更新，重置连接", id);
                         }
-                        var opRes = ConnDeviceSockets.TryRemove(id, out var socketRemoved);
+                        var opRes = ConnDeviceSockets.TryRemove(id, out _);
                         operationStr = "站点[" + id + "]通讯地址更新" + (opRes ? "成功" : "失败");
                     }
                 }
 
-                operationStr += this.DistinctConnection(id, mn, connSocket);
+                operationStr += DistinctConnection(id, mn, connSocket);
             }
             else
             {
@@ -365,7 +365,7 @@ namespace TelviRen
                 }
                 catch (Exception ex)
                 {
-                    this.ErrorMsg("更新移除Socket连接失败:" + ex.Message + "\r\n");
+                    ErrorMsg("更新移除Socket连接失败:" + ex.Message + "\r\n");
                 }
                 finally
                 {
@@ -398,7 +398,7 @@ namespace TelviRen
                 }
                 finally
                 {
-                    var opRes = ConnDeviceSockets.TryRemove(id, out var socketRemoved);
+                    var opRes = ConnDeviceSockets.TryRemove(id, out _);
                     var opStr = "站点[" + id + "]断开连接" + (opRes ? "成功" : "失败") + "\r\n";
                     ConnSocketRemoved?.Invoke(opStr, id);
                     Offline?.Invoke(mn);
@@ -437,7 +437,7 @@ namespace TelviRen
                         }
                         finally
                         {
-                            var opRes = ConnDeviceSockets.TryRemove(id, out var connSocketRemoved);
+                            var opRes = ConnDeviceSockets.TryRemove(id, out _);
                             ReportIdleConnRemoved(conMn, id, opRes);
                         }
                     }
@@ -595,11 +595,9 @@ namespace TelviRen
                     var dbParam = GetConvertedParamName(row["ParamCode"].ToString());
                     try
                     {
-                        {
-                            // A duplicate ParamCode makes Add throw. That row is skipped and
-                            // reported, and the rest of the packet still goes out.
-                            mnPair.Add(dbParam, Convert.ToDouble(row["DsValue"]).ToString("F2"));
-                        }
+                        // A duplicate ParamCode makes Add throw. That row is skipped and
+                        // reported, and the rest of the packet still goes out.
+                        mnPair.Add(dbParam, Convert.ToDouble(row["DsValue"]).ToString("F2"));
                     }
                     catch (Exception exception)
                     {
@@ -633,13 +631,11 @@ namespace TelviRen
                     var dbParam = GetConvertedParamName(row["ParamCode"].ToString());
                     try
                     {
-                        {
-                            mnPair.Add(dbParam, Convert.ToDouble(row["DsValue"]).ToString("F3"));
-                        }
+                        mnPair.Add(dbParam, Convert.ToDouble(row["DsValue"]).ToString("F3"));
                     }
                     catch (Exception exception)
                     {
-                        this.ErrorMsg("获取最近一条四气国控点数据异常：" + exception.Message + "\r\n");
+                        ErrorMsg("获取最近一条四气国控点数据异常：" + exception.Message + "\r\n");
                     }
                 }
                 mnPair.Add("DT", Convert.ToDateTime(rows.First()["DTime"]).ToString("yyyyMMddHH"));
@@ -863,8 +859,8 @@ namespace TelviRen
             if (hourParams.Count > 0)
             {
                 var hourPkgList = new List<Dictionary<string, List<ZzGkdModel>>>(2);
-                var particlePkgWithMn = new Dictionary<string, List<ZzGkdModel>> { };
-                var gasPkgWithMn = new Dictionary<string, List<ZzGkdModel>> { };
+                var particlePkgWithMn = new Dictionary<string, List<ZzGkdModel>>();
+                var gasPkgWithMn = new Dictionary<string, List<ZzGkdModel>>();
                 var particles = hourParams.Where(p => p.GkdParamType == 0).ToList();
                 var gases = hourParams.Where(p => p.GkdParamType == 1).ToList();
                 particlePkgWithMn.Add(mn, particles);
@@ -1216,7 +1212,7 @@ namespace TelviRen
         /// </summary>
         private void SendPkgPartial(object pkgDic)
         {
-            foreach (var pkgData in (Dictionary<string, List<String[]>>)pkgDic)
+            foreach (var pkgData in (Dictionary<string, List<string[]>>)pkgDic)
             {
                 foreach (var trData in pkgData.Value)
                 {
