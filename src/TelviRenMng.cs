@@ -48,7 +48,7 @@ namespace TelviRen
 
         #endregion
 
-        #region Molecule
+        #region Fields
 
         //设备所连接的客户端Socket对象
         public ConcurrentDictionary<string, ZzSocketConn> ConnDeviceSockets;
@@ -77,7 +77,7 @@ namespace TelviRen
 
         #endregion
 
-        #region Structor
+        #region Constructor
 
         /// <summary>
         /// Database-backed constructor. Its idle-connection sweep runs every 120 s.
